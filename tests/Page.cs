@@ -66,10 +66,9 @@ namespace RotaDoTesouro.Tests {
             return fresh;
         }
 
-        internal List<string> WaitFor(string json) {
+        internal void WaitFor(string json) {
             List<string> seen = new List<string>();
             Pump(() => { seen.AddRange(Received()); return seen.Contains(json); });
-            return seen;
         }
 
         internal void StartGame() {
