@@ -37,7 +37,7 @@ namespace RotaDoTesouro.Tests {
         }
 
         [Fact]
-        public void OnlyA224PixelJpegFrameReplacesTheOpenMinimapFrame() {
+        public void OnlyA224PixelJpegFrameReplacesTheOpenMinimapFrameAndACountAloneClearsIt() {
             using (Page page = new Page()) {
                 page.StartGame();
                 page.Send(Capture);
@@ -53,6 +53,10 @@ namespace RotaDoTesouro.Tests {
                 page.Send(Frame(4, Jpeg(224).Replace("image/jpeg", "image/png")));
                 Assert.Same(frame, Page.Field<Bitmap>(overlay, "frame"));
                 Assert.Equal(2, Page.Field<int>(overlay, "count"));
+                // The page itself sends only the count, which drops the frame.
+                page.Send("{\"type\":\"overlay-frame\",\"count\":5}");
+                Assert.Null(Page.Field<Bitmap>(overlay, "frame"));
+                Assert.Equal(5, Page.Field<int>(overlay, "count"));
             }
         }
 
