@@ -32,7 +32,7 @@ typedef struct { int x, y; } POINT;
 #define SWP_HIDEWINDOW 0x80
 #define ENTRIES 64
 
-static struct { HANDLE window; int id; unsigned modifiers, key, state; KeyCode code; } hotkeys[ENTRIES];
+static struct { HANDLE window; int id; unsigned state; KeyCode code; } hotkeys[ENTRIES];
 static HANDLE shown[ENTRIES];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_once_t once = PTHREAD_ONCE_INIT;
@@ -62,10 +62,9 @@ static void deliver(XKeyEvent *press) {
         message.xclient.data.l[0] = hotkeys[i].window;
         message.xclient.data.l[1] = WM_HOTKEY;
         message.xclient.data.l[2] = hotkeys[i].id;
-        message.xclient.data.l[3] = (hotkeys[i].modifiers & 0xF) | hotkeys[i].key << 16;
         XSendEvent(display, hotkeys[i].window, False, NoEventMask, &message);
-        XFlush(display);
     }
+    XFlush(display);
 }
 
 /* Every Xlib call on the connection holds the lock, so the wait for key presses polls outside it. */
@@ -218,8 +217,6 @@ BOOL RegisterHotKey(HANDLE window, int id, unsigned modifiers, unsigned key) {
     if (registered) {
         hotkeys[free].window = window;
         hotkeys[free].id = id;
-        hotkeys[free].modifiers = modifiers;
-        hotkeys[free].key = key;
         hotkeys[free].code = code;
         hotkeys[free].state = state;
     }
