@@ -577,7 +577,7 @@ sealed class Dashboard : Form {
             using (MemoryStream stream = new MemoryStream(
                 Convert.FromBase64String(image.Substring(MapPrefix.Length))))
             using (Image picture = Image.FromStream(stream))
-                if (picture.Width == 224 && picture.Height == 224)
+                if (picture.Width == MinimapWindow.MapSize && picture.Height == MinimapWindow.MapSize)
                     overlay.SetFrame(new Bitmap(picture), (int)countRaw, showCount, ReadMapLocation(message));
         } catch (FormatException) {
         } catch (ArgumentException) { }
