@@ -592,7 +592,7 @@ sealed class Dashboard : Form {
             && location.TryGetValue("x", out x) && x is int
             && location.TryGetValue("y", out y) && y is int
             && location.TryGetValue("span", out span) && span is int && (int)span > 0
-            ? (MapLocation?)new MapLocation((int)x, (int)y, (int)span) : null;
+            ? new MapLocation((int)x, (int)y, (int)span) : null;
     }
 
     void Send(object message) {
@@ -606,8 +606,7 @@ sealed class Dashboard : Form {
         // Hotkeys are ignored while capture is inactive. Unknown ids fall through to base
         // handling.
         if (message.Msg == HotkeyMessage && active) {
-            IntPtr key = message.WParam;
-            switch (key.ToInt32()) {
+            switch (message.WParam.ToInt32()) {
                 case MapKey:
                     ToggleOverlay(Screen.FromPoint(Cursor.Position));
                     return;

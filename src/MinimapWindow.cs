@@ -151,8 +151,8 @@ namespace RotaDoTesouro {
             // 22.4 px up and left to stay centered. A source 10 units right of center moves a
             // further 22.4 px right.
             float span = source.Span / center.Span;
-            float x = Border + (float)MapSize * ((source.X - center.X) / center.Span + (1 - span) / 2);
-            float y = CaptionHeight + (float)MapSize * ((source.Y - center.Y) / center.Span + (1 - span) / 2);
+            float x = Border + MapSize * ((source.X - center.X) / center.Span + (1 - span) / 2);
+            float y = CaptionHeight + MapSize * ((source.Y - center.Y) / center.Span + (1 - span) / 2);
             graphics.DrawImage(image, new RectangleF(x, y, MapSize * span, MapSize * span));
         }
 
