@@ -239,10 +239,10 @@ sealed class Dashboard : Form {
         if (!message.TryGetValue("type", out type)) return;
         switch (type as string) {
             case "capture-state":
-                object active;
+                object activeRaw;
                 // Only a literal true activates capture. A missing or non-boolean value
                 // deactivates it.
-                SetCaptureActive(message.TryGetValue("active", out active) && true.Equals(active));
+                SetCaptureActive(message.TryGetValue("active", out activeRaw) && true.Equals(activeRaw));
                 break;
             case "toggle-overlay":
                 // From the page, the overlay opens on the form's screen. From the hotkey, it opens
@@ -253,9 +253,9 @@ sealed class Dashboard : Form {
                 ToggleMarker();
                 break;
             case "set-marker":
-                object markerEnabled;
-                if (message.TryGetValue("enabled", out markerEnabled) && markerEnabled is bool)
-                    SetMarkerEnabled((bool)markerEnabled);
+                object markerEnabledRaw;
+                if (message.TryGetValue("enabled", out markerEnabledRaw) && markerEnabledRaw is bool)
+                    SetMarkerEnabled((bool)markerEnabledRaw);
                 break;
             case "mapping-enabled":
                 object enabled;
@@ -488,9 +488,9 @@ sealed class Dashboard : Form {
                     if (!ReadInt(data, "number", 0, 99, out sample.Number)) sample.Number = 0;
                     if (!ReadInt(data, "level", -1, 1, out sample.Level)) sample.Level = 0;
                     if (!ReadInt(data, "side", -1, 1, out sample.Side)) sample.Side = 0;
-                    object fixedStrong;
+                    object fixedRaw;
                     object visual;
-                    sample.Fixed = data.TryGetValue("fixed", out fixedStrong) && true.Equals(fixedStrong);
+                    sample.Fixed = data.TryGetValue("fixed", out fixedRaw) && true.Equals(fixedRaw);
                     sample.Visual = data.TryGetValue("visual", out visual) && true.Equals(visual);
                     // A window already tracking this id keeps it, so a chest marker does not jump
                     // between the two windows from frame to frame.

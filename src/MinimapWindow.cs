@@ -292,15 +292,15 @@ namespace RotaDoTesouro {
             double age = Math.Max(0, now - Math.Min(sampleAt + FreshMs, fadeAt));
             if (age >= FadeMs) { Clear(); return; }
             // Elapsed ms is capped at 64 so a stalled timer doesn't jump the marker in one step.
-            double seconds = Math.Min(64, now - drawnAt);
+            double elapsed = Math.Min(64, now - drawnAt);
             drawnAt = now;
             double distanceRatio = Math.Abs(targetX - displayedX) / Math.Max(1, viewport.Width);
             // Larger horizontal gaps shorten the response from 31 ms down to 16 ms once the gap
             // reaches about 23% of the viewport width.
             double response = 31 - Math.Min(15, distanceRatio * 65);
-            displayedX = Approach(displayedX, targetX, seconds, response);
-            displayedY = Approach(displayedY, targetY, seconds, 31);
-            displayedAlpha = Approach(displayedAlpha, opacity * (1 - age / FadeMs), seconds, 28);
+            displayedX = Approach(displayedX, targetX, elapsed, response);
+            displayedY = Approach(displayedY, targetY, elapsed, 31);
+            displayedAlpha = Approach(displayedAlpha, opacity * (1 - age / FadeMs), elapsed, 28);
             byte desired = (byte)Math.Round(displayedAlpha);
             // Layered attributes are pushed only when the rounded byte changes.
             if (lastAlpha != desired) { SetOverlayAlpha(desired); lastAlpha = desired; }
